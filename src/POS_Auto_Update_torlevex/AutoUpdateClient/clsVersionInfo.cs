@@ -25,6 +25,10 @@ namespace AutoUpdater
         [DataMember(Name = "FileName")]
         public string FileName { get; set; }
 
+        [XmlElement(ElementName = "Path")]
+        [DataMember(Name = "Path")]
+        public string Path { get; set; }
+
         public string VersionNo
         {
             get { return strVersionNo; }
