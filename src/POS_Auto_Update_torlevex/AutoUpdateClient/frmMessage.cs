@@ -158,7 +158,7 @@ namespace AutoUpdater
                 }
                 if (LastPopup == false)
                 {
-                    if ((newTime.Minute * 60) + newTime.Second <= LastPopupDisplayTime * 60)
+                    if ((newTime.Hour * 3600) + (newTime.Minute * 60) + newTime.Second <= LastPopupDisplayTime * 60)
                     {
                         LastPopup = true;
                         this.TopMost = true;

@@ -1,0 +1,87 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace AutoUpdater.Tests
+{
+    // Database Configuration: frmAutoDbConfiguration, which clsAutoConfig.GetConnectionString opens while there is no wpf.dll
+    public class DbConfigurationTests
+    {
+        static void Fill(Form form, string server, string user, string password, string database)
+        {
+            Ui.Find<ComboBox>(form, "cmbServer").Text = server;
+            Ui.Find<TextBox>(form, "txtUserName").Text = user;
+            Ui.Find<TextBox>(form, "txtPassword").Text = password;
+            Ui.Find<TextBox>(form, "txtDbName").Text = database;
+            Ui.Find<Button>(form, "btnSave").PerformClick();
+        }
+
+        // the user fills the form once; a form still open after that is closed
+        static Ui Configure(string server, string user, string password, string database, Action<Ui> steps)
+        {
+            int tries = 0;
+            return Ui.Run(ui =>
+            {
+                ui.OnForm = f => { if (f is frmAutoDbConfiguration && f.Visible) { if (tries++ == 0) Fill(f, server, user, password, database); else f.Close(); } };
+                steps(ui);
+            });
+        }
+
+        [Fact]
+        public void SaveWritesTheConfigurationThatGetConnectionStringReads()
+        {
+            using (var env = new StandIns())
+            {
+                string connectionString = null;
+                Configure(env.ServerName, "sa", "pos", "POSDB", ui => connectionString = clsAutoConfig.GetConnectionString());
+
+                Assert.True(File.Exists(Path.Combine(StandIns.AppDir, "wpf.dll")));
+                Assert.Contains("Initial Catalog=POSDB", connectionString);
+                using (var conn = new SqlConnection(connectionString)) conn.Open();
+            }
+        }
+
+        [Fact]
+        public void SaveWithAWrongPasswordShowsTheServersErrorAndWritesNothing()
+        {
+            using (var env = new StandIns())
+            {
+                var ui = Configure(env.ServerName, "sa", "wrong", "POSDB", u => Assert.ThrowsAny<Exception>(() => clsAutoConfig.GetConnectionString()));
+
+                Assert.Contains("Login failed for user 'sa'.", ui.Messages[0]);
+                Assert.False(File.Exists(Path.Combine(StandIns.AppDir, "wpf.dll")));
+            }
+        }
+
+        [Theory]
+        [InlineData("", "sa", "POSDB", "Please Select Server Name")]
+        [InlineData("127.0.0.1", " ", "POSDB", "Please Enter User Name")]
+        [InlineData("127.0.0.1", "sa", "", "Please Enter Database Name")]
+        public void SaveRefusesAnEmptyField(string server, string user, string database, string message)
+        {
+            var ui = Configure(server, user, "pos", database, u => new frmAutoDbConfiguration().ShowDialog());
+
+            Assert.Equal(new[] { message }, ui.Messages);
+        }
+
+        [Fact]
+        public void GetConnectionStringAsksAgainWhenWpfDllIsFromAnotherPC()
+        {
+            using (var env = new StandIns())
+            {
+                env.WriteConfig("OTHER-PC");
+                bool asked = false;
+                Ui.Run(ui =>
+                {
+                    ui.OnForm = f => { if (f is frmAutoDbConfiguration && f.Visible && !asked) { asked = true; Fill(f, env.ServerName, "sa", "pos", "POSDB"); } };
+                    clsAutoConfig.GetConnectionString();
+                });
+
+                Assert.True(asked);
+                Assert.Contains(Environment.MachineName, clsAutoConfig.DecrytString(File.ReadAllText(Path.Combine(StandIns.AppDir, "wpf.dll"))));
+            }
+        }
+    }
+}
