@@ -1,6 +1,7 @@
 using AutoUpdater.DataAccess;
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
@@ -115,11 +116,25 @@ namespace AutoUpdater.Tests
         public Action<Form> OnForm = f => { };
         readonly HashSet<Form> answered = new HashSet<Form>(), seen = new HashSet<Form>();
 
+        // one UI thread for all tests, as in the programs: Mono's WindowsFormsSynchronizationContext
+        // posts to the thread that first used it
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        static readonly Thread thread = StartThread();
+
+        static Thread StartThread()
+        {
+            var t = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return t;
+        }
+
         public static Ui Run(Action<Ui> steps)
         {
             var ui = new Ui();
             ExceptionDispatchInfo error = null;
-            var thread = new Thread(() =>
+            var finished = new ManualResetEventSlim();
+            work.Add(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 200 };
                 timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.BeginInvoke(new Action(() => ui.Act(f))); };
@@ -127,11 +142,11 @@ namespace AutoUpdater.Tests
                 try { steps(ui); }
                 catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
                 timer.Dispose();
+                Application.DoEvents(); // takes the quit of an Application.ExitThread, which would end the next test's dialog
                 foreach (Form f in Application.OpenForms.Cast<Form>().Concat(ui.seen).ToArray()) f.Dispose(); // else Mono's finalizer fails on them
+                finished.Set();
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            finished.Wait();
             if (error != null) error.Throw();
             return ui;
         }
