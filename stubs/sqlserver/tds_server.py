@@ -140,25 +140,20 @@ def read_param(buf, pos):
     pos += 1 + 2 * n + 1  # name, status flags
     kind = buf[pos]
     pos += 1
-    if kind in (0x26, 0x68, 0x6D, 0x6F):  # INTN, BITN, FLTN, DATETIMN
+    if kind in (0x26, 0x68, 0x6F):  # INTN, BITN, DATETIMN
         size = buf[pos + 1]
         raw = buf[pos + 2:pos + 2 + size]
         pos += 2 + size
         if not size:
             return name, None, pos
-        if kind == 0x26:
-            return name, int.from_bytes(raw, "little", signed=size > 1), pos
-        if kind == 0x68:
-            return name, raw[0], pos
-        if kind == 0x6D:
-            return name, struct.unpack("<f" if size == 4 else "<d", raw)[0], pos
-        days, ticks = struct.unpack("<iI", raw) if size == 8 else (struct.unpack("<H", raw[:2])[0], struct.unpack("<H", raw[2:])[0] * 18000)
-        value = datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, seconds=ticks / 300)
-        return name, value.isoformat(" "), pos
-    if kind in (0xE7, 0xEF, 0xA7, 0xAF, 0xA5, 0xAD):  # n/var/char, var/binary
+        if kind == 0x6F:
+            days, ticks = struct.unpack("<iI", raw)
+            return name, (datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, seconds=ticks / 300)).isoformat(" "), pos
+        return name, int.from_bytes(raw, "little", signed=kind == 0x26 and size > 1), pos
+    if kind == 0xE7:  # NVARCHAR
         maxlen = struct.unpack_from("<H", buf, pos)[0]
-        pos += 2 + (5 if kind in (0xE7, 0xEF, 0xA7, 0xAF) else 0)
-        if maxlen == 0xFFFF:
+        pos += 7  # max length, collation
+        if maxlen == 0xFFFF:  # nvarchar(max): chunks
             total = struct.unpack_from("<Q", buf, pos)[0]
             pos += 8
             raw = None if total == 0xFFFFFFFFFFFFFFFF else b""
@@ -173,9 +168,7 @@ def read_param(buf, pos):
             size = struct.unpack_from("<H", buf, pos)[0]
             raw = None if size == 0xFFFF else buf[pos + 2:pos + 2 + size]
             pos += 2 + (0 if raw is None else size)
-        if raw is None or kind in (0xA5, 0xAD):
-            return name, raw, pos
-        return name, raw.decode("utf-16-le" if kind in (0xE7, 0xEF) else "cp1252"), pos
+        return name, None if raw is None else raw.decode("utf-16-le"), pos
     raise SqlError("The stand-in does not take parameters of TDS type 0x%02X." % kind)
 
 
