@@ -5,6 +5,7 @@ A small TDS 7.4 server (standard library only) that keeps each database in a SQL
 <data>/<name>.db. It logs in one user, runs batches and sp_executesql through SQLite, handles
 USE and BACKUP DATABASE itself, and carries the POS database's SP_AUTO_UPDATE procedure.
 The POS database named by --database is created at the first start from posdb.sql beside this file.
+Like SQL Server's Browser, it answers the broadcast that lists the servers, on UDP --browser-port.
 
     python3 stubs/sqlserver/tds_server.py --port 1433 --data DIR --database POSDB
 """
@@ -363,6 +364,15 @@ def create_database(name):
             conn.close()
 
 
+class Browser(socketserver.BaseRequestHandler):
+    """SQL Server Browser: answers a broadcast request (CLNT_BCAST_EX, 0x02) with this server's one instance"""
+    def handle(self):
+        data, sock = self.request
+        if data[:1] == b"\x02":
+            record = "ServerName;%s;InstanceName;MSSQLSERVER;IsClustered;No;Version;15.0.2000.5;tcp;%d;;" % (OPTS.machine_name, OPTS.port)
+            sock.sendto(b"\x05" + struct.pack("<H", len(record)) + record.encode("ascii"), self.client_address)
+
+
 class Server(socketserver.ThreadingTCPServer):
     daemon_threads = True
     allow_reuse_address = True
@@ -377,9 +387,12 @@ if __name__ == "__main__":
     parser.add_argument("--database", default="POSDB", help="the POS database, created at the first start")
     parser.add_argument("--cpos-api", default="http://127.0.0.1:8080/", help="ConfigurationMaster.CposApi of a new POS database")
     parser.add_argument("--store-code", default="PMBJK00001", help="ConfigurationMaster.Store_Code of a new POS database")
-    parser.add_argument("--machine-name", default=socket.gethostname(), help="the server's machine name (FindPCName)")
+    parser.add_argument("--machine-name", default=socket.gethostname(), help="the server's machine name (FindPCName, SQL Server Browser)")
+    parser.add_argument("--browser-port", type=int, default=1434, help="UDP port of the SQL Server Browser")
     OPTS = parser.parse_args()
     create_database(OPTS.database)
-    server = Server(("127.0.0.1", OPTS.port), Connection)
-    print("SQL Server stand-in listening on 127.0.0.1:%d" % server.server_address[1], flush=True)
+    server = Server(("0.0.0.0", OPTS.port), Connection)
+    browser = socketserver.UDPServer(("0.0.0.0", OPTS.browser_port), Browser)
+    threading.Thread(target=browser.serve_forever, daemon=True).start()
+    print("SQL Server stand-in listening on port %d, its browser on UDP port %d" % (OPTS.port, OPTS.browser_port), flush=True)
     server.serve_forever()

@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -52,6 +53,31 @@ namespace AutoUpdater.Tests
 
                 Assert.Contains("Login failed for user 'sa'.", ui.Messages[0]);
                 Assert.False(File.Exists(Path.Combine(StandIns.AppDir, "wpf.dll")));
+            }
+        }
+
+        [Fact]
+        public void ServerDropDownListsTheServersThatAnswer()
+        {
+            using (var env = new StandIns("POS-SERVER"))
+            {
+                Environment.SetEnvironmentVariable("POS_SQL_BROWSER", "127.0.0.1:" + env.BrowserPort);
+                string[] listed = null;
+                Ui.Run(ui =>
+                {
+                    ui.OnForm = f =>
+                    {
+                        if (!(f is frmAutoDbConfiguration) || !f.Visible || listed != null) return;
+                        var combo = Ui.Find<ComboBox>(f, "cmbServer");
+                        Ui.Call(combo, "OnDropDown", EventArgs.Empty);
+                        listed = combo.Items.Cast<object>().Select(combo.GetItemText).ToArray();
+                        f.Close();
+                    };
+                    new frmAutoDbConfiguration().ShowDialog();
+                });
+                Environment.SetEnvironmentVariable("POS_SQL_BROWSER", null);
+
+                Assert.Equal(new[] { "POS-SERVER" }, listed);
             }
         }
 

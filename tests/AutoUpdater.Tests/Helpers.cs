@@ -25,14 +25,14 @@ namespace AutoUpdater.Tests
     {
         public static readonly string AppDir = Application.StartupPath;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "pos-tests-" + Guid.NewGuid().ToString("N"));
-        public readonly int SqlPort = FreePort(), CposPort = FreePort();
+        public readonly int SqlPort = FreePort(), CposPort = FreePort(), BrowserPort = FreePort();
         readonly List<Process> processes = new List<Process>();
 
         public StandIns(string machineName = null)
         {
             Directory.CreateDirectory(Releases);
             Start("cpos/cpos_server.py", "--port " + CposPort + " --releases " + Releases + " --data " + Path.Combine(Folder, "cpos"));
-            Start("sqlserver/tds_server.py", "--port " + SqlPort + " --data " + Path.Combine(Folder, "sql") + " --cpos-api http://127.0.0.1:" + CposPort + "/"
+            Start("sqlserver/tds_server.py", "--port " + SqlPort + " --data " + Path.Combine(Folder, "sql") + " --cpos-api http://127.0.0.1:" + CposPort + "/ --browser-port " + BrowserPort
                 + (machineName == null ? "" : " --machine-name " + machineName));
             Environment.SetEnvironmentVariable("POS_SERVICES_DIR", Path.Combine(Folder, "services"));
             clsGenericDalAutoUpdate.Con = null;
