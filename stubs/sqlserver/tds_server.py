@@ -96,10 +96,6 @@ def column_type(values):
         return bytes([0x6F, 8])
     if isinstance(sample, int):
         return bytes([0x26, 8])
-    if isinstance(sample, float):
-        return bytes([0x6D, 8])
-    if isinstance(sample, bytes):
-        return bytes([0xA5, 0xFF, 0xFF])
     return bytes([0xE7, 0xFF, 0xFF]) + COLLATION
 
 
@@ -117,10 +113,6 @@ def encode_value(kind, v):
         return b"\x08" + struct.pack("<iI", delta.days, round((delta.seconds + delta.microseconds / 1e6) * 300))
     if kind == 0x26:
         return b"\0" if v is None else b"\x08" + struct.pack("<q", v)
-    if kind == 0x6D:
-        return b"\0" if v is None else b"\x08" + struct.pack("<d", v)
-    if kind == 0xA5:
-        return plp(None if v is None else bytes(v))
     return plp(None if v is None else str(v).encode("utf-16-le"))
 
 
@@ -198,8 +190,6 @@ class Connection(socketserver.BaseRequestHandler):
                         return
                 elif kind in (0x01, 0x03):
                     self.query(kind, data)
-                elif kind == 0x06:
-                    self.send(done(status=0x20))
                 else:
                     self.send(error("The stand-in does not take TDS messages of type %d." % kind, 50000, 16) + done(status=0x02))
         except (ConnectionError, EOFError):
