@@ -32,8 +32,15 @@ namespace AutoUpdater
 
         private void tmr_Tick(object sender, EventArgs e)
         {
-            CurrentVersion = GetCurrentVersion();
-            checkLatestVersion();
+            try
+            {
+                CurrentVersion = GetCurrentVersion();
+                checkLatestVersion();
+            }
+            catch (Exception ex)
+            {
+                WriteAutoUpdaterLog.WriteLog(ex);
+            }
         }
 
         private void GetConfig()
@@ -67,8 +74,16 @@ namespace AutoUpdater
 
         private void btnCheckDownload_Click(object sender, EventArgs e)
         {
-            CurrentVersion = GetCurrentVersion();
-            checkLatestVersion();
+            try
+            {
+                CurrentVersion = GetCurrentVersion();
+                checkLatestVersion();
+            }
+            catch (Exception ex)
+            {
+                WriteAutoUpdaterLog.WriteLog(ex);
+                MessageBox.Show(ex.Message.ToString());
+            }
         }
 
         private bool checkLatestVersion()

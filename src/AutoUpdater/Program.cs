@@ -30,7 +30,16 @@ namespace AutoUpdater
 
             GetConfig();
             clsVersionInfo oldVersion = GetCurrentVersion();
-            clsVersionInfo newVersion = GetNewVersion();
+            clsVersionInfo newVersion;
+            try
+            {
+                newVersion = GetNewVersion();
+            }
+            catch (Exception ex)
+            {
+                WriteAutoUpdaterLog.WriteLog(ex);
+                return;
+            }
 
             Application.Run(new frmMessage(oldVersion,newVersion));
         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -40,6 +41,26 @@ namespace AutoUpdater.Tests
             {
                 File.WriteAllText(Path.Combine(StandIns.AppDir, "Versioninfo.info"), "{\"DbId\":1,\"ExeId\":2,\"FileName\":\"1.0.0.2.zip\",\"Path\":\"\",\"VersionNo\":\"1.0.0.2\"}");
                 Assert.Null(Check(env));
+            }
+        }
+
+        [Fact]
+        public void WithCposDownTheHourlyCheckIsLoggedAndCheckForUpdateSaysSo()
+        {
+            using (var env = new StandIns())
+            {
+                env.WriteConfig();
+                var ui = Ui.Run(u =>
+                {
+                    var form = new frmAutoDownload();
+                    form.Show();
+                    env.StopCpos();
+                    Ui.Call(form, "tmr_Tick", form, EventArgs.Empty);
+                    Assert.Empty(u.Messages);
+                    Ui.Find<Button>(form, "btnCheckDownload").PerformClick();
+                });
+
+                Assert.Contains("Connection refused", ui.Messages.Single());
             }
         }
     }

@@ -49,7 +49,7 @@ namespace AutoUpdater.Tests
         {
             using (var env = new StandIns())
             {
-                var ui = Configure(env.ServerName, "sa", "wrong", "POSDB", u => Assert.ThrowsAny<Exception>(() => clsAutoConfig.GetConnectionString()));
+                var ui = Configure(env.ServerName, "sa", "wrong", "POSDB", u => Assert.Throws<OperationCanceledException>(() => clsAutoConfig.GetConnectionString()));
 
                 Assert.Contains("Login failed for user 'sa'.", ui.Messages[0]);
                 Assert.False(File.Exists(Path.Combine(StandIns.AppDir, "wpf.dll")));
@@ -107,6 +107,27 @@ namespace AutoUpdater.Tests
 
                 Assert.True(asked);
                 Assert.Contains(Environment.MachineName, clsAutoConfig.DecrytString(File.ReadAllText(Path.Combine(StandIns.AppDir, "wpf.dll"))));
+            }
+        }
+
+        [Fact]
+        public void CancellingTheDialogForWpfDllFromAnotherPCAsksNoMore()
+        {
+            using (var env = new StandIns())
+            {
+                string wpf = Path.Combine(StandIns.AppDir, "wpf.dll");
+                env.WriteConfig("OTHER-PC");
+                int asked = 0;
+                // a dialog that kept coming back would be ended by wpf.dll going after ten seconds
+                using (new System.Threading.Timer(_ => File.Delete(wpf), null, 10000, System.Threading.Timeout.Infinite))
+                    Ui.Run(ui =>
+                    {
+                        ui.OnForm = f => { if (f is frmAutoDbConfiguration && f.Visible && asked++ == 0) f.Close(); };
+                        Assert.Throws<OperationCanceledException>(() => clsAutoConfig.GetConnectionString());
+                    });
+
+                Assert.Equal(1, asked);
+                Assert.Contains("OTHER-PC", clsAutoConfig.DecrytString(File.ReadAllText(wpf)));
             }
         }
     }

@@ -58,6 +58,53 @@ namespace AutoUpdater.Tests
             }
         }
 
+        [Fact]
+        public void DownloadStopsWhenTheServerCannotBeChecked()
+        {
+            using (var env = new StandIns())
+            {
+                env.Release("1.0.0.2", Script);
+                env.WriteConfig();
+                Ui.Run(ui =>
+                {
+                    var form = Ui.Popup();
+                    env.StopSql();
+                    Ui.Find<Button>(form, "btnDownload").PerformClick();
+                });
+
+                Assert.False(Directory.Exists(Path.Combine(Parent, "download")));
+            }
+        }
+
+        [Fact]
+        public void AFailedScriptDownloadOffersDownloadAgainAndNoApply()
+        {
+            using (var env = new StandIns())
+            {
+                env.Release("1.0.0.1", Script);
+                env.Release("1.0.0.2", Script);
+                env.WriteConfig();
+                bool applyShown = true, downloadShown = false;
+                string status = null;
+                Ui.Run(ui =>
+                {
+                    var form = Ui.Popup();
+                    var download = Ui.Find<Button>(form, "btnDownload");
+                    var apply = Ui.Find<Button>(form, "btnApplyToPos");
+                    download.PerformClick();
+                    File.Delete(Path.Combine(env.Releases, "1.0.0.2.sql")); // withdrawn by cPOS while the package downloads
+                    Ui.Pump(() => apply.Visible || download.Visible);
+                    applyShown = apply.Visible;
+                    downloadShown = download.Visible;
+                    status = Ui.Find<Label>(form, "lblStatus").Text;
+                });
+
+                Assert.False(applyShown);
+                Assert.True(downloadShown);
+                Assert.Contains("404", status);
+            }
+        }
+
         // Apply To POS on what Download leaves: 1.0.0.2 (ExeId 2, DbId 1) in ../download
         static Ui Apply(StandIns env, string script)
         {
@@ -116,6 +163,22 @@ namespace AutoUpdater.Tests
                 Assert.Contains(ui.Messages, m => m.Contains("NoSuchTable") && m.Contains("Error In Database Updation"));
                 Assert.Equal("1.0.0.1 key", env.Sql("SELECT CurrentVersion || ' ' || CposApiKey FROM ConfigurationMaster"));
                 Assert.False(File.Exists(Path.Combine(StandIns.AppDir, "Versioninfo.info")));
+            }
+        }
+
+        [Fact]
+        public void AFileThatCannotBeReplacedStopsApplyBeforeTheVersionIsRecorded()
+        {
+            using (var env = new StandIns())
+            {
+                string readMe = Path.Combine(StandIns.AppDir, "ReadMe.txt");
+                File.WriteAllText(readMe, "POS 1.0.0.1");
+                using (new FileStream(readMe, FileMode.Open, FileAccess.Read, FileShare.Read)) // held open, as a running program's files are
+                    Apply(env, Script);
+
+                Assert.Equal("1.0.0.1", env.Sql("SELECT CurrentVersion FROM ConfigurationMaster"));
+                Assert.False(File.Exists(Path.Combine(StandIns.AppDir, "Versioninfo.info")));
+                Assert.False(File.Exists(Path.Combine(env.Folder, "cpos", "stores.json")));
             }
         }
     }

@@ -94,9 +94,18 @@ namespace AutoUpdater.Tests
             if (script != null) File.WriteAllText(Path.Combine(Releases, version + ".sql"), script);
         }
 
+        // the cPOS stand-in, or the SQL Server's, stops answering
+        public void StopCpos() { Stop(processes[0]); }
+        public void StopSql() { Stop(processes[1]); }
+
+        static void Stop(Process p)
+        {
+            if (!p.HasExited) { p.Kill(); p.WaitForExit(); }
+        }
+
         public void Dispose()
         {
-            foreach (var p in processes) { p.Kill(); p.WaitForExit(); }
+            foreach (var p in processes) Stop(p);
             clsGenericDalAutoUpdate.Con = null;
             SqlConnection.ClearAllPools();
             foreach (string f in new[] { "wpf.dll", "Versioninfo.info", "SecondPopup.obe", "Pos.Ui.exe", "ReadMe.txt" }) File.Delete(Path.Combine(AppDir, f));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -55,7 +56,7 @@ namespace AutoUpdater.Tests
             }
         }
 
-        static bool ShownAgain(StandIns env, string popupRow, int seconds)
+        static bool ShownAgain(StandIns env, string popupRow, int seconds, Action whileHidden = null)
         {
             env.Release("1.0.0.2");
             env.WriteConfig();
@@ -65,8 +66,10 @@ namespace AutoUpdater.Tests
             {
                 var form = Ui.Popup();
                 Ui.Find<Button>(form, "btnClose").PerformClick();
+                whileHidden?.Invoke();
                 Ui.Pump(() => form.Visible, seconds);
                 shown = form.Visible;
+                ((Timer)typeof(frmMessage).GetField("tmrClock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Stop();
             });
             return shown;
         }
@@ -91,6 +94,28 @@ namespace AutoUpdater.Tests
                 Assert.True(ShownAgain(env, "datetime('now','localtime'), datetime('now','localtime','+1 seconds')", 5));
                 var next = (DateTime)env.Sql("SELECT NextPopupTime FROM AutoUpdatePopup");
                 Assert.InRange(next, DateTime.Now.AddMinutes(29), DateTime.Now.AddMinutes(31));
+            }
+        }
+
+        [Fact]
+        public void WithTheServerDownAHiddenPopupStillShowsAgainAtItsTime()
+        {
+            using (var env = new StandIns())
+                Assert.True(ShownAgain(env, "datetime('now','localtime'), datetime('now','localtime','+1 seconds')", 5, env.StopSql));
+        }
+
+        [Fact]
+        public void WithCposDownTheStartShowsNoPopupAndEnds()
+        {
+            using (var env = new StandIns())
+            {
+                string log = Path.Combine(StandIns.AppDir, "AutoupdaterLog.txt");
+                File.Delete(log);
+                env.WriteConfig();
+                env.StopCpos();
+                Ui.Run(ui => Ui.Call(Program, "Main"));
+
+                Assert.Contains("Connection refused", File.ReadAllText(log));
             }
         }
 

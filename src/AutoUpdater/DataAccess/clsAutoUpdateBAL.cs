@@ -37,7 +37,7 @@ namespace AutoUpdater.DataAccess
             int i = 0;
 
             sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("SP_STATUS", DbType.String, Prop.SP_STATUS);
-            sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("id", DbType.Int16, Prop.id);
+            sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("id", DbType.Int32, Prop.id);
             sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("Filepath", DbType.String, Prop.Filepath);
             sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("FileType", DbType.String, Prop.FileType);
             sqlParam[i++] = clsGenericDalAutoUpdate.GetParameter("Filename", DbType.String, Prop.Filename);

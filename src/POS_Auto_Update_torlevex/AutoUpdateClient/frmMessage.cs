@@ -151,8 +151,15 @@ namespace AutoUpdater
                 {
                     obj1.SP_STATUS = "UpdateNextPopupTime";
                     DataTable dt = new DataTable();
-                    dt = obj1.GetDataTable(obj1);
-                    NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
+                    try
+                    {
+                        dt = obj1.GetDataTable(obj1);
+                        NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
+                    }
+                    catch (Exception Ex)
+                    {
+                        WriteAutoUpdaterLog.WriteLog(Ex);
+                    }
                     this.TopMost = true;
                     this.Show();
                 }
@@ -233,6 +240,7 @@ namespace AutoUpdater
             catch(Exception Ex)
             {
                 WriteAutoDownloaderLog.WriteLog(Ex);
+                return;
             }
             try
             {
@@ -512,6 +520,11 @@ namespace AutoUpdater
         {
             btnDownload.Visible = false;
             btnApplyToPos.Visible = false;
+            if (e.Error != null)
+            {
+                DownloadFailed(e.Error);
+                return;
+            }
             CheckDbInfo();
 
         }
@@ -527,10 +540,24 @@ namespace AutoUpdater
         private void httpClient_DownloadDbFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             btnDownload.Visible = false;
+            if (e.Error != null)
+            {
+                DownloadFailed(e.Error);
+                return;
+            }
             btnApplyToPos.Visible = true;
 
             PrintStatus("Click on Apply To POS...!");
         }
+        private void DownloadFailed(Exception Ex)
+        {
+            prgMain.Visible = false;
+            lblProgress.Visible = false;
+            btnDownload.Visible = btnDownload.Enabled = true;
+            WriteAutoDownloaderLog.WriteLog(Ex);
+            PrintStatus(Ex.Message);
+        }
+
         private void httpClient_DownloadDbProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             btnDownload.Enabled = false;
@@ -678,6 +705,7 @@ namespace AutoUpdater
                     if (ChangeOnlyExe == false)
                     {
                         PrintStatus("17. Updating Database...!");
+                        Dbcon.Close();
                         Dbcon = new SqlConnection(strConn);
 
                         strSQLScript = System.IO.File.ReadAllText(CurrentPath + "\\download\\Db\\" + newVersion.VersionNo + ".sql");
@@ -724,8 +752,8 @@ namespace AutoUpdater
                         }
 
                         SqlCommand cmdAU = new SqlCommand(strSQLScript, Dbcon);
-                        cmd.CommandType = CommandType.Text;
-                        cmd.CommandTimeout = 1000;
+                        cmdAU.CommandType = CommandType.Text;
+                        cmdAU.CommandTimeout = 1000;
                         cmdAU.Parameters.AddWithValue("@CurrentVersion", newVersion.VersionNo);
                         cmdAU.Parameters.AddWithValue("@CurrentExeId", newVersion.ExeId);
                         cmdAU.Parameters.AddWithValue("@CurrentDbId", newVersion.DbId);
@@ -793,6 +821,10 @@ namespace AutoUpdater
                     }
                 }
             }
+            if (Dbcon != null)
+            {
+                Dbcon.Close();
+            }
         }
 
         private void PrintStatus(string Msg)
@@ -844,6 +876,7 @@ namespace AutoUpdater
             catch (Exception Ex)
             {
                 WriteAutoUpdaterLog.WriteLog(Ex);
+                throw;
             }
         }
 
@@ -871,6 +904,7 @@ namespace AutoUpdater
             catch (Exception Ex)
             {
                 WriteAutoUpdaterLog.WriteLog(Ex);
+                throw;
             }
 
 

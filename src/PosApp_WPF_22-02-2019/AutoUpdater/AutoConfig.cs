@@ -104,6 +104,7 @@ namespace AutoUpdater
                 if (frmDb.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                 {
                     System.Windows.Forms.Application.ExitThread();
+                    throw new OperationCanceledException("Database Configuration was cancelled.");
                 }
             
         }

@@ -149,6 +149,7 @@ public class frmAutoDbConfiguration : Form
             cmd.CommandText = "Use Master";
             cmd.CommandType = System.Data.CommandType.Text;
             int rslt = cmd.ExecuteNonQuery();
+            conn.Close();
            
             return true;
         }

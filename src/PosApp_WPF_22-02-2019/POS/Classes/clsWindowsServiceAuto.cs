@@ -15,7 +15,7 @@ namespace Pos.Ui.Classes
                 return ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(ServiceName));
             }
 
-            public void GenerateWindowsService(string ServiceName, string WPFSource, string WPFDestination, string FileName, string InstallServicePath, string InstallServiceBatFileName, string InstallBatchFileString, string UnInstallServicePath, string UnInstallServiceBatFileName, string UnInstallBatchFileString)
+            public bool GenerateWindowsService(string ServiceName, string WPFSource, string WPFDestination, string FileName, string InstallServicePath, string InstallServiceBatFileName, string InstallBatchFileString, string UnInstallServicePath, string UnInstallServiceBatFileName, string UnInstallBatchFileString)
             {
                 try
                 {
@@ -36,11 +36,11 @@ namespace Pos.Ui.Classes
                     System.IO.File.Delete(destFile);
                 }
                 System.IO.File.Copy(sourceFile, destFile);
-                    if (serviceExists("SELSALIN_SYNC_SERVICE1"))
+                    if (serviceExists(ServiceName))
                     {
-                        if (this.serviceIsRunning("SELSALIN_SYNC_SERVICE1"))
+                        if (this.serviceIsRunning(ServiceName))
                         {
-                            this.stopService("SELSALIN_SYNC_SERVICE1");
+                            this.stopService(ServiceName);
 
                         }
                         string myPath = UnInstallServicePath + UnInstallServiceBatFileName;
@@ -50,7 +50,7 @@ namespace Pos.Ui.Classes
                         StreamWriter writer = new StreamWriter(myPath);
                         writer.WriteLine(UnInstallString);
                         writer.Close();
-                        System.Diagnostics.Process.Start(myPath);
+                        System.Diagnostics.Process.Start(myPath).WaitForExit();
                     }
 
                 string myPath1 = InstallServicePath + InstallServiceBatFileName;
@@ -61,11 +61,13 @@ namespace Pos.Ui.Classes
                     writer1.WriteLine(InstallString);
                     writer1.Close();
                     System.Diagnostics.Process.Start(myPath1);
+                    return true;
 
                 }
                 catch (Exception ex)
                 {
                     WriteWindowServiceLog.WriteLog(ex);
+                    return false;
 
 
                 }
@@ -170,6 +172,7 @@ namespace Pos.Ui.Classes
                     if (serviceIsRunning(ServiceName))
                     {
                         stopService(ServiceName);
+                        startService(ServiceName);
                     }
                     else
                     {
