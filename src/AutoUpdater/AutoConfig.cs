@@ -174,7 +174,7 @@ namespace AutoUpdater
         {
             if (dic == null)
                 dic = new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>();
-            bool check = false;
+            bool tempFileMatches = false;
             byte[] ba = null;
             System.Reflection.Assembly asm = null;
             System.Reflection.Assembly curAsm = System.Reflection.Assembly.GetExecutingAssembly();
@@ -195,35 +195,35 @@ namespace AutoUpdater
                 }
             }
 
-            string fileName1 = "";
+            string tempFile = "";
             //Problem with native dlls. Extract it and load it again
             using (System.Security.Cryptography.SHA1CryptoServiceProvider sha = new System.Security.Cryptography.SHA1CryptoServiceProvider())
             {
-                String hash1 = BitConverter.ToString(sha.ComputeHash(ba)).Replace("-", String.Empty).ToUpper();
-                fileName1 = Path.GetTempPath() + fileName;
-                if (File.Exists(fileName1))
+                String resourceHash = BitConverter.ToString(sha.ComputeHash(ba)).Replace("-", String.Empty).ToUpper();
+                tempFile = Path.GetTempPath() + fileName;
+                if (File.Exists(tempFile))
                 {
-                    byte[] namefile = File.ReadAllBytes(fileName1);
-                    string hash2 = BitConverter.ToString(sha.ComputeHash(namefile)).Replace("-", String.Empty).ToUpper();
-                    if (hash1 == hash2)
+                    byte[] tempFileBytes = File.ReadAllBytes(tempFile);
+                    string tempFileHash = BitConverter.ToString(sha.ComputeHash(tempFileBytes)).Replace("-", String.Empty).ToUpper();
+                    if (resourceHash == tempFileHash)
                     {
-                        check = true;
+                        tempFileMatches = true;
                     }
                     else
                     {
-                        check = false;
+                        tempFileMatches = false;
                     }
                 }
                 else
                 {
-                    check = false;
+                    tempFileMatches = false;
                 }
             }
-            if (false == check)
+            if (false == tempFileMatches)
             {
-                File.WriteAllBytes(fileName1, ba);
+                File.WriteAllBytes(tempFile, ba);
             }
-            asm = System.Reflection.Assembly.LoadFile(fileName1);
+            asm = System.Reflection.Assembly.LoadFile(tempFile);
             dic.Add(asm.FullName, asm);
 
 

@@ -64,7 +64,7 @@ namespace AutoUpdater
         bool isContUpdate = true;
         Double LastPopupDisplayTime = 0;
         bool LastPopup = false;
-        clsAutoUpdateBAL obj1 = new clsAutoUpdateBAL();
+        clsAutoUpdateBAL objBAL = new clsAutoUpdateBAL();
         bool ChangeOnlyExe = false;
         System.Windows.Forms.Timer tmr = new System.Windows.Forms.Timer();
         System.Windows.Forms.Timer tmrClock = new System.Windows.Forms.Timer();
@@ -80,10 +80,10 @@ namespace AutoUpdater
 
             try
             {
-                obj1.SP_STATUS = "GetFirstPopupStartTime";
-                obj1.Version = newVersion.VersionNo;
+                objBAL.SP_STATUS = "GetFirstPopupStartTime";
+                objBAL.Version = newVersion.VersionNo;
                 DataTable dt = new DataTable();
-                dt = obj1.GetDataTable(obj1);
+                dt = objBAL.GetDataTable(objBAL);
                 if (dt.Rows.Count > 0)
                 {
                     NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
@@ -93,8 +93,8 @@ namespace AutoUpdater
                         string strPath = Application.StartupPath + "\\SecondPopup.obe";
                         if (System.IO.File.Exists(strPath))
                         {
-                            obj1.SP_STATUS = "GetSecondPopupStartTime";
-                            DataTable dt2 = obj1.GetDataTable(obj1);
+                            objBAL.SP_STATUS = "GetSecondPopupStartTime";
+                            DataTable dt2 = objBAL.GetDataTable(objBAL);
 
                             if (Convert.ToString(dt2.Rows[0]["SecondPopupLimit"]) != "")
                             {
@@ -106,8 +106,8 @@ namespace AutoUpdater
                                 else
                                 {
                                     TimeSpan ts = Convert.ToDateTime(dt2.Rows[0]["SecondPopupLimit"]).Subtract(Convert.ToDateTime(dt2.Rows[0]["ServerDateTime"]));
-                                    string hello = String.Format("{0}:{1}:{2}", ts.Hours, ts.Minutes, ts.Seconds);
-                                    lblTime.Text = Convert.ToDateTime(hello).ToString("HH:mm:ss");
+                                    string strRemainingTime = String.Format("{0}:{1}:{2}", ts.Hours, ts.Minutes, ts.Seconds);
+                                    lblTime.Text = Convert.ToDateTime(strRemainingTime).ToString("HH:mm:ss");
                                     tmrClock.Enabled = true;
                                 }
                             }
@@ -118,8 +118,8 @@ namespace AutoUpdater
                     else
                     {
                         TimeSpan ts = Convert.ToDateTime(dt.Rows[0]["FirstPopupLimit"]).Subtract(Convert.ToDateTime(dt.Rows[0]["ServerDateTime"]));
-                        string hello = String.Format("{0}:{1}:{2}", ts.Hours, ts.Minutes, ts.Seconds);
-                        lblTime.Text = Convert.ToDateTime(hello).ToString("HH:mm:ss");
+                        string strRemainingTime = String.Format("{0}:{1}:{2}", ts.Hours, ts.Minutes, ts.Seconds);
+                        lblTime.Text = Convert.ToDateTime(strRemainingTime).ToString("HH:mm:ss");
                         tmrClock.Enabled = true;
                     }
                     
@@ -149,11 +149,11 @@ namespace AutoUpdater
 
                 if (System.DateTime.Now >= NextPopupDisplayTime && Convert.ToString(NextPopupDisplayTime).Trim() != "")
                 {
-                    obj1.SP_STATUS = "UpdateNextPopupTime";
+                    objBAL.SP_STATUS = "UpdateNextPopupTime";
                     DataTable dt = new DataTable();
                     try
                     {
-                        dt = obj1.GetDataTable(obj1);
+                        dt = objBAL.GetDataTable(objBAL);
                         NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
                     }
                     catch (Exception Ex)
@@ -369,13 +369,13 @@ namespace AutoUpdater
                     }
 
 
-                    var uncompresedjosn = DecompressRequest(Response.data.list);
+                    var uncompressedJson = DecompressRequest(Response.data.list);
 
-                    if (uncompresedjosn != "")
+                    if (uncompressedJson != "")
                     {
                         PosAutoUpdateDownloadURL posAutoUpdateDownloadURL = null;
 
-                        using (MemoryStream stream1 = new MemoryStream(System.Text.Encoding.Unicode.GetBytes(uncompresedjosn)))
+                        using (MemoryStream stream1 = new MemoryStream(System.Text.Encoding.Unicode.GetBytes(uncompressedJson)))
                         {
                             DataContractJsonSerializer ser1 = new DataContractJsonSerializer(typeof(PosAutoUpdateDownloadURL));
                             posAutoUpdateDownloadURL = ser1.ReadObject(stream1) as PosAutoUpdateDownloadURL;
@@ -452,9 +452,9 @@ namespace AutoUpdater
                         PrintStatus("Deleting Database Directory, Basic Path is "+ fn.ToString() + "");
                         File.Delete(fn);
                     }
-                    String fileURL1 = AutoUpdateURL.DbFileURL;
+                    String fileURL = AutoUpdateURL.DbFileURL;
                     PrintStatus("Download DB File strated...!");
-                    myWebClient.DownloadFileAsync(new Uri(fileURL1), fn);
+                    myWebClient.DownloadFileAsync(new Uri(fileURL), fn);
                     PrintStatus("Download DB File completed...!");
                     myWebClient.DownloadFileCompleted -= new AsyncCompletedEventHandler(httpClient_DownloadDbFileCompleted);
                     myWebClient.DownloadProgressChanged -= new DownloadProgressChangedEventHandler(httpClient_DownloadDbProgressChanged);
@@ -482,14 +482,14 @@ namespace AutoUpdater
                 using (WebClient myWebClient = new WebClient())
                 {
                     DirectoryInfo parent = new DirectoryInfo(Application.StartupPath);
-                    string fn2 = parent.Parent.FullName + "\\download\\Application\\";
-                    if (!Directory.Exists(fn2))
+                    string Downloadpath = parent.Parent.FullName + "\\download\\Application\\";
+                    if (!Directory.Exists(Downloadpath))
                     {
                         PrintStatus("4. Creating Directory for Exe...!");
-                        Directory.CreateDirectory(fn2);
+                        Directory.CreateDirectory(Downloadpath);
                     }
 
-                    string fn = fn2 + newVersion.FileName;
+                    string fn = Downloadpath + newVersion.FileName;
                     String fileURL = AutoUpdateURL.ExeFileURL;
                     if (File.Exists(fn))
                     {
@@ -716,19 +716,19 @@ namespace AutoUpdater
                                              RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                         string strLastCommand = "";
-                        foreach (string commandStringscc in commandStrings)
+                        foreach (string commandString in commandStrings)
                         {
                             try
                             {
-                                if (Convert.ToString(commandStringscc).Trim() != "")
+                                if (Convert.ToString(commandString).Trim() != "")
                                 {
-                                    strLastCommand = commandStringscc;
+                                    strLastCommand = commandString;
                                     if (Dbcon.State == ConnectionState.Closed)
                                     {
                                         Dbcon.Open();
                                     }
 
-                                    cmd = new SqlCommand(commandStringscc, Dbcon);
+                                    cmd = new SqlCommand(commandString, Dbcon);
                                     cmd.ExecuteNonQuery();
                                 }
                             }
@@ -790,9 +790,9 @@ namespace AutoUpdater
                 IEnumerable<string> commandStrings = Regex.Split(strSQLScript, @"^\s*GO\s*$",
                                RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
-                foreach (string commandStringscc in commandStrings)
+                foreach (string commandString in commandStrings)
                 {
-                    if (commandStringscc.Contains("CREATE PROC [dbo].[SP_AUTO_UPDATE]"))
+                    if (commandString.Contains("CREATE PROC [dbo].[SP_AUTO_UPDATE]"))
                     {
                         string sp = "IF EXISTS (SELECT * FROM sysobjects WHERE  id = object_id(N'[dbo].[SP_AUTO_UPDATE]') and OBJECTPROPERTY(id, N'IsProcedure') = 1 ) " +
                                     "BEGIN    DROP PROCEDURE[dbo].[SP_AUTO_UPDATE] END";
@@ -802,11 +802,11 @@ namespace AutoUpdater
                             Dbcon.Open();
                         }
 
-                        SqlCommand comp = new SqlCommand(sp, Dbcon);
-                        comp.ExecuteNonQuery();
+                        SqlCommand cmdDrop = new SqlCommand(sp, Dbcon);
+                        cmdDrop.ExecuteNonQuery();
 
 
-                        if (Convert.ToString(commandStringscc).Trim() != "")
+                        if (Convert.ToString(commandString).Trim() != "")
                         {
                             if (Dbcon.State == ConnectionState.Closed)
                             {
@@ -814,8 +814,8 @@ namespace AutoUpdater
                             }
 
 
-                            SqlCommand cmddd = new SqlCommand(commandStringscc, Dbcon);
-                            cmddd.ExecuteNonQuery();
+                            SqlCommand cmdCreate = new SqlCommand(commandString, Dbcon);
+                            cmdCreate.ExecuteNonQuery();
                             break;
                         }
                     }
@@ -914,16 +914,16 @@ namespace AutoUpdater
         {
             string Path = Application.StartupPath + "\\Versioninfo.info";
 
-            DataContractJsonSerializer dataContractJsonSerializerrrr = new DataContractJsonSerializer(typeof(clsVersionInfo));
+            DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(clsVersionInfo));
             MemoryStream memStr = new MemoryStream();
-            dataContractJsonSerializerrrr.WriteObject(memStr, currentVersion);
+            dataContractJsonSerializer.WriteObject(memStr, currentVersion);
             memStr.Position = 0;
             StreamReader sr = new StreamReader(memStr);
-            string an = sr.ReadToEnd();
+            string jsonData = sr.ReadToEnd();
             sr.Close();
             memStr.Close();
 
-            System.IO.File.WriteAllText(Path, an);
+            System.IO.File.WriteAllText(Path, jsonData);
         }
 
         private void UpdateLatestVerionTocPOS()

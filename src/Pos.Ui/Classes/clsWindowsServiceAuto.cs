@@ -43,24 +43,24 @@ namespace Pos.Ui.Classes
                             this.stopService(ServiceName);
 
                         }
-                        string myPath = UnInstallServicePath + UnInstallServiceBatFileName;
+                        string UnInstallBatFilePath = UnInstallServicePath + UnInstallServiceBatFileName;
                         string UnInstallString = UnInstallBatchFileString;
                         UnInstallString = UnInstallString.Replace("@Path", WPFDestination);
 
-                        StreamWriter writer = new StreamWriter(myPath);
-                        writer.WriteLine(UnInstallString);
-                        writer.Close();
-                        System.Diagnostics.Process.Start(myPath).WaitForExit();
+                        StreamWriter unInstallWriter = new StreamWriter(UnInstallBatFilePath);
+                        unInstallWriter.WriteLine(UnInstallString);
+                        unInstallWriter.Close();
+                        System.Diagnostics.Process.Start(UnInstallBatFilePath).WaitForExit();
                     }
 
-                string myPath1 = InstallServicePath + InstallServiceBatFileName;
+                string InstallBatFilePath = InstallServicePath + InstallServiceBatFileName;
                     string InstallString = InstallBatchFileString;
                     InstallString = InstallString.Replace("@Path", WPFDestination);
              
-                    StreamWriter writer1 = new StreamWriter(myPath1);
-                    writer1.WriteLine(InstallString);
-                    writer1.Close();
-                    System.Diagnostics.Process.Start(myPath1);
+                    StreamWriter installWriter = new StreamWriter(InstallBatFilePath);
+                    installWriter.WriteLine(InstallString);
+                    installWriter.Close();
+                    System.Diagnostics.Process.Start(InstallBatFilePath);
                     return true;
 
                 }
