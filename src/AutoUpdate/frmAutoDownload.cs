@@ -49,8 +49,7 @@ namespace AutoUpdater
             {
                 clsAutoUpdateBAL objBAL = new clsAutoUpdateBAL();
                 objBAL.SP_STATUS = "GET_CONFIG";
-                DataTable dt = new DataTable();
-                dt = objBAL.GetDataTable(objBAL);
+                DataTable dt = objBAL.GetDataTable(objBAL);
                 if (dt.Rows.Count > 0)
                 {
                     clsAutoUpdateGlobal.CposApi = Convert.ToString(dt.Rows[0]["CposApi"]);
@@ -67,7 +66,7 @@ namespace AutoUpdater
             catch (Exception ex)
             {
                 WriteAutoUpdaterLog.WriteLog(ex);
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
 
         }
@@ -82,7 +81,7 @@ namespace AutoUpdater
             catch (Exception ex)
             {
                 WriteAutoUpdaterLog.WriteLog(ex);
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
         }
 

@@ -50,7 +50,6 @@ namespace AutoUpdater
         public static string DecrytString(string str)
         {
             Byte[] Results;
-            string EncryptedData = str;
             UTF8Encoding UTF8 = new UTF8Encoding();
             // Step 2. Create a new TripleDESCryptoServiceProvider object
             TripleDESCryptoServiceProvider TDESAlgorithm =
@@ -58,7 +57,7 @@ namespace AutoUpdater
             TDESAlgorithm.Key = UTF8.GetBytes("KEY-PLACEHOLDER1");
             TDESAlgorithm.Mode = CipherMode.ECB;
             TDESAlgorithm.Padding = PaddingMode.PKCS7;
-            byte[] DataToDecrypt = Convert.FromBase64String(EncryptedData);
+            byte[] DataToDecrypt = Convert.FromBase64String(str);
             try
             {
 
@@ -178,7 +177,6 @@ namespace AutoUpdater
             byte[] ba = null;
             System.Reflection.Assembly asm = null;
             System.Reflection.Assembly curAsm = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] data = curAsm.GetManifestResourceNames();
             using (System.IO.Stream stm = curAsm.GetManifestResourceStream(embeddedResource))
             {
                 if (stm == null) throw new Exception(embeddedResource + " is not found in Embedded Resources.");

@@ -169,8 +169,7 @@ namespace AutoUpdater
             {
                 clsAutoUpdateBAL objBal = new clsAutoUpdateBAL();
                 objBal.SP_STATUS = "GET_CONFIG";
-                DataTable dt = new DataTable();
-                dt = objBal.GetDataTable(objBal);
+                DataTable dt = objBal.GetDataTable(objBal);
                 if (dt.Rows.Count > 0)
                 {
                     clsAutoUpdateGlobal.CposApi = Convert.ToString(dt.Rows[0]["CposApi"]);
@@ -188,7 +187,7 @@ namespace AutoUpdater
             catch(Exception ex)
             {
                 WriteAutoUpdaterLog.WriteLog(ex);
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
         }
     }

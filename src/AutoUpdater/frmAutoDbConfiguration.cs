@@ -37,7 +37,7 @@ public class frmAutoDbConfiguration : Form
 
     private void btnSave_Click(object sender, EventArgs e)
     {
-        if (Convert.ToString(cmbServer.Text) == "")
+        if (cmbServer.Text == "")
         {
             AutoUpdater.clsAutoConfig.ShowErrorMessage("Please Select Server Name");
             return;
@@ -55,7 +55,7 @@ public class frmAutoDbConfiguration : Form
 
         try
         {
-            if (TestConnection(Convert.ToString(cmbServer.Text), txtUserName.Text.Trim(), txtPassword.Text.Trim(),txtDbName.Text)==false)
+            if (TestConnection(cmbServer.Text, txtUserName.Text.Trim(), txtPassword.Text.Trim(),txtDbName.Text)==false)
             {
                 return;
             }
@@ -148,7 +148,7 @@ public class frmAutoDbConfiguration : Form
             cmd.Connection = conn;
             cmd.CommandText = "Use Master";
             cmd.CommandType = System.Data.CommandType.Text;
-            int rslt = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             conn.Close();
            
             return true;

@@ -82,8 +82,7 @@ namespace AutoUpdater
             {
                 objBAL.SP_STATUS = "GetFirstPopupStartTime";
                 objBAL.Version = newVersion.VersionNo;
-                DataTable dt = new DataTable();
-                dt = objBAL.GetDataTable(objBAL);
+                DataTable dt = objBAL.GetDataTable(objBAL);
                 if (dt.Rows.Count > 0)
                 {
                     NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
@@ -150,10 +149,9 @@ namespace AutoUpdater
                 if (System.DateTime.Now >= NextPopupDisplayTime && Convert.ToString(NextPopupDisplayTime).Trim() != "")
                 {
                     objBAL.SP_STATUS = "UpdateNextPopupTime";
-                    DataTable dt = new DataTable();
                     try
                     {
-                        dt = objBAL.GetDataTable(objBAL);
+                        DataTable dt = objBAL.GetDataTable(objBAL);
                         NextPopupDisplayTime = Convert.ToDateTime(dt.Rows[0]["AU_NextPopupTime"]);
                     }
                     catch (Exception Ex)
@@ -196,7 +194,7 @@ namespace AutoUpdater
                 clsAutoUpdateBAL Obj = new clsAutoUpdateBAL();
                 Obj.SP_STATUS = "FindPCName";
                 SqlConnection DbConn = new SqlConnection(clsAutoConfig.GetConnectionString());
-                Obj.Filename = DbConn.Database.ToString();
+                Obj.Filename = DbConn.Database;
                 DataSet ds = Obj.GetDataSet(Obj);
 
                 DataTable dt = ds.Tables[0];
@@ -449,7 +447,7 @@ namespace AutoUpdater
                     string fn = Downloadpath + filename;
                     if (File.Exists(fn))
                     {
-                        PrintStatus("Deleting Database Directory, Basic Path is "+ fn.ToString() + "");
+                        PrintStatus("Deleting Database Directory, Basic Path is "+ fn + "");
                         File.Delete(fn);
                     }
                     String fileURL = AutoUpdateURL.DbFileURL;
@@ -601,14 +599,14 @@ namespace AutoUpdater
                 {
                     PrintStatus("13. Working on Path...!");
                     String strActual_Data_Directory = Application.StartupPath;
-                    PrintStatus("13.1 " + strActual_Data_Directory.ToString());
+                    PrintStatus("13.1 " + strActual_Data_Directory);
 
                     DirectoryInfo parent = new DirectoryInfo(strActual_Data_Directory);
                     PrintStatus("13.2 " + parent.ToString());
                     string CurrentPath = parent.Parent.FullName;
-                    PrintStatus("13.3 " + CurrentPath.ToString());
+                    PrintStatus("13.3 " + CurrentPath);
                     string BackUpPath = CurrentPath + "\\backup";
-                    PrintStatus("13.4 " + BackUpPath.ToString());
+                    PrintStatus("13.4 " + BackUpPath);
                     if (!Directory.Exists(BackUpPath))
                     {
                         PrintStatus("13.5 Directory Not found");
@@ -617,10 +615,10 @@ namespace AutoUpdater
                     }
                     #region Application Backup
                     PrintStatus("14. Old Exe's backup Process going on...!");
-                    string AppDir = Convert.ToString(strActual_Data_Directory);
-                    PrintStatus("14.1 " + AppDir.ToString());
+                    string AppDir = strActual_Data_Directory;
+                    PrintStatus("14.1 " + AppDir);
                     string DestPath = BackUpPath + "\\App_Bak\\" + oldVersion.VersionNo + "_" + DateTime.Now.ToString("ddMMyyyy") + "_" + DateTime.Now.ToString("hhmmss");
-                    PrintStatus("14.2 " + DestPath.ToString());
+                    PrintStatus("14.2 " + DestPath);
                     if (!Directory.Exists(DestPath))
                     {
                         PrintStatus("14.3 Directory Not found");
@@ -629,7 +627,7 @@ namespace AutoUpdater
                     }
 
                     DestPath = DestPath + "\\" + oldVersion.VersionNo + ".zip";
-                    PrintStatus("14.5 " + DestPath.ToString());
+                    PrintStatus("14.5 " + DestPath);
                     ZipHelper.CreateFromDirectory(AppDir + "\\", DestPath, CompressionLevel.Fastest, true, Encoding.UTF8, (fileName) => !fileName.Contains("\\Logs\\"));
                     PrintStatus("14.6 Zip Directory Created");
                     #endregion
@@ -648,10 +646,10 @@ namespace AutoUpdater
                         }
 
                         Dbcon = new SqlConnection(strConn);
-                        WriteAutoUpdaterLog.WriteLog("Start Db Backup : " + Dbcon.Database.ToString());
+                        WriteAutoUpdaterLog.WriteLog("Start Db Backup : " + Dbcon.Database);
 
                         DestPath = BackUpPath + "\\Db_Bak\\" + oldVersion.VersionNo + "_" + DateTime.Now.ToString("ddMMyyyy") + "_" + DateTime.Now.ToString("hhmmss") + ".bak";
-                        strSQLScript = "USE master BACKUP DATABASE [" + Dbcon.Database.ToString().Replace("]", "]]") + "] TO DISK=@BackupPath";
+                        strSQLScript = "USE master BACKUP DATABASE [" + Dbcon.Database.Replace("]", "]]") + "] TO DISK=@BackupPath";
 
 
 
@@ -687,19 +685,19 @@ namespace AutoUpdater
                     string TmpOldExeBckUp = CurrentPath + "\\download\\Application\\" + newVersion.VersionNo + "\\POS";
                     if (Directory.Exists(TmpOldExeBckUp))
                     {
-                        PrintStatus("16.1. " + TmpOldExeBckUp.ToString());
+                        PrintStatus("16.1. " + TmpOldExeBckUp);
                         Directory.Delete(TmpOldExeBckUp, true);
-                        PrintStatus("16.2. " + TmpOldExeBckUp.ToString());
+                        PrintStatus("16.2. " + TmpOldExeBckUp);
                     }
                     System.IO.Compression.ZipFile.ExtractToDirectory(Newzippath, TmpDestPath);
 
-                    PrintStatus("16.3. " + Newzippath.ToString() + "         " + TmpDestPath.ToString());
+                    PrintStatus("16.3. " + Newzippath + "         " + TmpDestPath);
                     WriteAutoUpdaterLog.WriteLog("Override Path");
 
                     TmpDestPath += "\\POS";
                     Copy(TmpDestPath, AppDir);
 
-                    PrintStatus("16.4. " + TmpDestPath.ToString() + "        " + AppDir.ToString());
+                    PrintStatus("16.4. " + TmpDestPath + "        " + AppDir);
 
 
                     if (ChangeOnlyExe == false)
@@ -720,7 +718,7 @@ namespace AutoUpdater
                         {
                             try
                             {
-                                if (Convert.ToString(commandString).Trim() != "")
+                                if (commandString.Trim() != "")
                                 {
                                     strLastCommand = commandString;
                                     if (Dbcon.State == ConnectionState.Closed)
@@ -735,8 +733,8 @@ namespace AutoUpdater
                             catch (Exception CmdEx)
                             {
                                 Err = true;
-                                System.Windows.Forms.MessageBox.Show("Err : " + strLastCommand.ToString() + "       Error In Database Updation...!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                                WriteAutoUpdaterLog.WriteLog("Err : " + strLastCommand.ToString() + "     , " + CmdEx);
+                                System.Windows.Forms.MessageBox.Show("Err : " + strLastCommand + "       Error In Database Updation...!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                WriteAutoUpdaterLog.WriteLog("Err : " + strLastCommand + "     , " + CmdEx);
                             }
                         }
                     }
@@ -769,14 +767,14 @@ namespace AutoUpdater
 
                         SetNewVersion(newVersion);
                         UpdateLatestVerionTocPOS();
-                        System.Diagnostics.Process.Start(Convert.ToString(strActual_Data_Directory) + "\\Pos.Ui.exe");
+                        System.Diagnostics.Process.Start(strActual_Data_Directory + "\\Pos.Ui.exe");
                     }
 
                     Application.ExitThread();
                 }
                 catch (Exception Ex)
                 {
-                    PrintStatus(Ex.Message.ToString());
+                    PrintStatus(Ex.Message);
                     clsAutoUpdateBAL objAu = new clsAutoUpdateBAL();
                     objAu.SP_STATUS = "StartPOS";
                     objAu.DataOpration(objAu);
@@ -806,7 +804,7 @@ namespace AutoUpdater
                         cmdDrop.ExecuteNonQuery();
 
 
-                        if (Convert.ToString(commandString).Trim() != "")
+                        if (commandString.Trim() != "")
                         {
                             if (Dbcon.State == ConnectionState.Closed)
                             {
@@ -984,7 +982,7 @@ namespace AutoUpdater
             using (FileStream inFile = fi.OpenRead())
             {
 
-                if ((File.GetAttributes(fi.FullName) & FileAttributes.Hidden) == FileAttributes.Hidden == false & fi.Extension != ".gz")
+                if ((File.GetAttributes(fi.FullName) & FileAttributes.Hidden) != FileAttributes.Hidden & fi.Extension != ".gz")
                 {
 
                     using (FileStream outFile = File.Create(fi.FullName + ".gz"))

@@ -44,8 +44,7 @@ namespace Pos.Ui.Classes
 
                         }
                         string UnInstallBatFilePath = UnInstallServicePath + UnInstallServiceBatFileName;
-                        string UnInstallString = UnInstallBatchFileString;
-                        UnInstallString = UnInstallString.Replace("@Path", WPFDestination);
+                        string UnInstallString = UnInstallBatchFileString.Replace("@Path", WPFDestination);
 
                         StreamWriter unInstallWriter = new StreamWriter(UnInstallBatFilePath);
                         unInstallWriter.WriteLine(UnInstallString);
@@ -54,8 +53,7 @@ namespace Pos.Ui.Classes
                     }
 
                 string InstallBatFilePath = InstallServicePath + InstallServiceBatFileName;
-                    string InstallString = InstallBatchFileString;
-                    InstallString = InstallString.Replace("@Path", WPFDestination);
+                    string InstallString = InstallBatchFileString.Replace("@Path", WPFDestination);
              
                     StreamWriter installWriter = new StreamWriter(InstallBatFilePath);
                     installWriter.WriteLine(InstallString);
@@ -198,7 +196,7 @@ namespace Pos.Ui.Classes
                 System.Diagnostics.StackTrace stackTraceHelper = new System.Diagnostics.StackTrace(ex);
                 string Exfilepath = System.Windows.Forms.Application.StartupPath + @"\SyncServiceLog.txt";
                 string ExfinalString = System.Environment.NewLine;
-                ExfinalString = ExfinalString + System.DateTime.Now.ToString() + "(" + ") : ";
+                ExfinalString = ExfinalString + System.DateTime.Now.ToString() + "() : ";
                 if (stackTraceHelper.FrameCount > 0)
                 {
                     ExfinalString = ExfinalString + stackTraceHelper.GetFrame(0).GetMethod().Name + " :: ";
@@ -212,7 +210,7 @@ namespace Pos.Ui.Classes
             {
                 string filepath = System.Windows.Forms.Application.StartupPath + @"\AutoupdaterLogAu.txt";
                 string finalString = System.Environment.NewLine;
-                finalString = finalString + System.DateTime.Now.ToString() + "(" + ") : " + message;
+                finalString = finalString + System.DateTime.Now.ToString() + "() : " + message;
                 System.IO.File.AppendAllText(filepath, finalString);
             }
         }
