@@ -214,6 +214,8 @@ class Connection(socketserver.BaseRequestHandler):
         while True:
             kind, status, length = struct.unpack(">BBH", self.recv(8)[:4])
             data += self.recv(length - 8)
+            if status & 0x18:  # a pooled connection reused: back to the login's database
+                self.use(self.login_db)
             if status & 0x01:
                 return kind, data
 
@@ -246,7 +248,7 @@ class Connection(socketserver.BaseRequestHandler):
             self.send(error('Cannot open database "%s" requested by the login. The login failed.' % database, 4060, 11)
                       + error("Login failed for user '%s'." % user, 18456, 14) + done(status=0x02))
             return False
-        self.host = host
+        self.host, self.login_db = host, database
         self.use(database)
         ack = b"\x01" + bytes([0x74, 0, 0, 0x04]) + b_varchar("Microsoft SQL Server") + bytes([15, 0, 0x07, 0xD0])
         self.send(envchange(1, b_varchar(database), b_varchar("master")) + envchange(7, b"\x05" + COLLATION, b"\x00")

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -30,17 +29,17 @@ namespace AutoUpdater.Tests
             });
         }
 
+        // at the first start, the program reads its configuration through the connection the dialog tested (from the pool)
         [Fact]
-        public void SaveWritesTheConfigurationThatGetConnectionStringReads()
+        public void SaveWritesTheConfigurationThatTheProgramThenReads()
         {
             using (var env = new StandIns())
             {
-                string connectionString = null;
-                Configure(env.ServerName, "sa", "pos", "POSDB", ui => connectionString = clsAutoConfig.GetConnectionString());
+                var ui = Configure(env.ServerName, "sa", "pos", "POSDB", u => Ui.Call(typeof(frmMessage).Assembly.GetType("AutoUpdater.Program"), "GetConfig"));
 
                 Assert.True(File.Exists(Path.Combine(StandIns.AppDir, "wpf.dll")));
-                Assert.Contains("Initial Catalog=POSDB", connectionString);
-                using (var conn = new SqlConnection(connectionString)) conn.Open();
+                Assert.Empty(ui.Messages);
+                Assert.Equal("http://127.0.0.1:" + env.CposPort + "/", clsAutoUpdateGlobal.CposApi);
             }
         }
 
